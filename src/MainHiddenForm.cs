@@ -10,6 +10,7 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Aves.Net.Tools.SDK.Core;
+using Aves.Net.Tools.SDK.Core.ExtensionMethods;
 using Aves.Net.Tools.SDK.Core.Logging;
 using BraraNex.Aves.ArchiviaDoc.My;
 
@@ -325,6 +326,8 @@ namespace BraraNex.Aves.ArchiviaDoc
 		
 		private void MainHiddenForm_FormClosing(object sender, FormClosingEventArgs e)
 		{
+			// Application.Exit below closes this form again (under Mono without end): that call is left alone.
+			if (e.CloseReason == CloseReason.ApplicationExitCall) return;
 			MyApp.ProgressDialog.Hide();
 			Application.ExitThread();
 			Application.Exit();
@@ -402,16 +405,15 @@ namespace BraraNex.Aves.ArchiviaDoc
 					return returnValue;
 				}
 				
-				// From here the position is re-measured without the +1 offset used for the .txt
-				// case. If the line holds only .TXT, IndexOf(".TMP") gives -1, and the local
-				// branch then falls through to execLocally without splitting out a password.
+				// From here the position is re-measured without the +1 offset, for .AVE, then
+				// .TMP, then .TXT, so the local branch can split out the name and the password.
 				if (Strings.InStr(cmdLine, ".AVE", CompareMethod.Binary) != 0)
 				{
 					posizioneEstensione = cmdLine.IndexOf(".AVE");
 				}
 				else
 				{
-					posizioneEstensione = cmdLine.IndexOf(".TMP");
+					posizioneEstensione = cmdLine.IndexOf(".TMP") >= 0 ? cmdLine.IndexOf(".TMP") : cmdLine.IndexOf(".TXT");
 				}
 				
 				
@@ -648,9 +650,9 @@ namespace BraraNex.Aves.ArchiviaDoc
 				// @NOME=, so renaming the key here changes nothing about the name itself.
 				terminalDataCheckData.DataToSend = sbDataToAvesTerminal.ToString().Replace("@NOME", "@NOMD");
 				
-				// This strips the CR+LF left by the last AppendLine, so the clipboard payload does
-				// not end with an empty line.
-				terminalDataCheckData.DataToSend = Strings.Mid(terminalDataCheckData.DataToSend, 1, terminalDataCheckData.DataToSend.Length - 2);
+				// This strips the line end left by the last AppendLine ("\r\n", or "\n" under Mono),
+				// so the clipboard payload does not end with an empty line.
+				terminalDataCheckData.DataToSend = Strings.Mid(terminalDataCheckData.DataToSend, 1, terminalDataCheckData.DataToSend.Length - Environment.NewLine.Length);
 				
 				MyApp.Logs.AppendDebug("Archiviazione in T.S. => Scrittura dei dati in clipboard...");
 				
@@ -1480,7 +1482,7 @@ namespace BraraNex.Aves.ArchiviaDoc
 						
 						if (strData.StartsWith("@AVES=ARBKDATA"))
 						{
-							string[] rows = strData.Split('\r');
+							string[] rows = strData.Split('\n');
 							
 							string flagOp = null;
 							string flagParams = null;
@@ -1510,8 +1512,8 @@ namespace BraraNex.Aves.ArchiviaDoc
 										int j;
 										// The payload starts two rows after @IMDF, skipping the
 										// blank row that executeFilesContentCopyArchiviation
-										// writes after the header. Splitting on '\r' leaves the
-										// '\n' at the start of each row, and Trim removes it.
+										// writes after the header. Splitting on '\n' leaves any
+										// '\r' at the end of each row, and Trim removes it.
 										for (j = i + 2; j <= rows.GetUpperBound(0); j++)
 											sbData.AppendLine(rows[j].Trim());
 										break;

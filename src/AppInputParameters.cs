@@ -1,0 +1,7 @@
+namespace BraraNex.Aves.ArchiviaDoc
+{
+    public class AppInputParameters
+    {
+        public string InputFilePath { get; set; }
+    }
+}

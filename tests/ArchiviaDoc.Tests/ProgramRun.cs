@@ -73,7 +73,11 @@ namespace ArchiviaDoc.Tests
         public static string Finish(Process process)
         {
             var output = process.StandardOutput.ReadToEndAsync();
-            Assert.True(process.WaitForExit(60000), "the program did not end");
+            if (!process.WaitForExit(60000))
+            {
+                process.Kill();
+                Assert.Fail("the program did not end");
+            }
             Assert.Equal(0, process.ExitCode);
             return output.Result.Replace("\r\n", "\n");
         }

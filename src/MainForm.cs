@@ -131,6 +131,7 @@ namespace BraraNex.Aves.ArchiviaDoc
                 }
 
                 // ***********************
+                if (nomeFile != "")
                 using (var sr = MyProject.Computer.FileSystem.OpenTextFileReader(nomeFile))
                 {
                     while (!sr.EndOfStream) 
@@ -350,6 +351,8 @@ namespace BraraNex.Aves.ArchiviaDoc
                             MyApp.Logs.AppendError($"Errore compressione file: '{destFile}' => '{ws}'", ex, true);
                             MessageBox.Show("Errore compressione file:" + Environment.NewLine + destFile + Environment.NewLine + "in" + Environment.NewLine + ws + Environment.NewLine + Environment.NewLine + ex.Message,
                                 m_titoloFinestre, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                            Close();
+                            return;
                         }
 
                         // popup utente
@@ -453,7 +456,7 @@ namespace BraraNex.Aves.ArchiviaDoc
                 if (fileInfo.Exists && FilesUtils.TryToDelete(fileInfo.FullName, true) == false)
                 {
                     // se non riesco a cancellarlo perchè in uso lo rinomino
-                    destFile = FilesUtils.GetNotExistentFileName(MyApp.AvesTempDirPath, Path.GetFileName(destFile), "", fileInfo.Extension, FilesUtils.NotExistentFileNameIdentifiers.ByIndex);
+                    destFile = FilesUtils.GetNotExistentFileName(fileInfo.DirectoryName, Path.GetFileName(destFile), "", fileInfo.Extension, FilesUtils.NotExistentFileNameIdentifiers.ByIndex);
                 }
 
                 // SALVATAGGIO DATI IN FILE TEMPORANEO
@@ -515,7 +518,7 @@ namespace BraraNex.Aves.ArchiviaDoc
                     }
 
                     FileXLS = TrovaNome(FileXLS); // tolgo il percorso
-                    FileXLS = Strings.Mid(FileXLS, 1, Strings.Len(FileXLS) - 4) + ".TXT";
+                    FileXLS = Path.GetFileNameWithoutExtension(FileXLS) + ".TXT";
 
                     var activeWorkbook = NewLateBinding.LateGet(XLS, null, "ActiveWorkbook", new object[0], null, null, null);
                     object[] saveParams = { PathsUtils.CombineWinPath(MyApp.AvesTempDirPath, FileXLS), 20 };
@@ -536,6 +539,7 @@ namespace BraraNex.Aves.ArchiviaDoc
                     var activeWorkbook = NewLateBinding.LateGet(XLS, null, "ActiveWorkbook", new object[0], null, null, null);
                     object[] objCommParams = {false};
                     NewLateBinding.LateCall(activeWorkbook, null, "Close", objCommParams, null, null, null, true);
+                    NewLateBinding.LateCall(XLS, null, "Quit", new object[0], null, null, null, true);
                 }
 
                 XLS = null;

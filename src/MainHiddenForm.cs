@@ -298,10 +298,10 @@ namespace BraraNex.Aves.ArchiviaDoc
 					if (destFile.Exists)
 					{
 						// If the stale copy cannot be deleted, a new indexed name is chosen in the
-						// temp directory, even when the destination came from @COPI.
+						// same folder, so a copy for @COPI still lands beside the requested path.
 						if (!FilesUtils.TryToDelete(destFile.FullName, true))
 						{
-							this.destFile = FilesUtils.GetNotExistentFileName(MyApp.AvesTempDirPath, Path.GetFileName(this.destFile), "", destFile.Extension, FilesUtils.NotExistentFileNameIdentifiers.ByIndex);
+							this.destFile = FilesUtils.GetNotExistentFileName(destFile.DirectoryName, Path.GetFileName(this.destFile), "", destFile.Extension, FilesUtils.NotExistentFileNameIdentifiers.ByIndex);
 						}
 					}
 					
@@ -546,19 +546,25 @@ namespace BraraNex.Aves.ArchiviaDoc
 			try
 			{
 				StreamReader fileInput = new StreamReader(inputFilePath);
-				
-				while (!fileInput.EndOfStream)
+				try
 				{
-					string riga = fileInput.ReadLine();
-					
-					if (riga.StartsWith("@COPI", StringComparison.CurrentCultureIgnoreCase))
+					while (!fileInput.EndOfStream)
 					{
-						int iPosUguale = riga.IndexOf("=");
-						if (iPosUguale >= 0)
+						string riga = fileInput.ReadLine();
+						
+						if (riga.StartsWith("@COPI", StringComparison.CurrentCultureIgnoreCase))
 						{
-							soloCopiaParam = riga.Substring(iPosUguale + 1).Trim();
+							int iPosUguale = riga.IndexOf("=");
+							if (iPosUguale >= 0)
+							{
+								soloCopiaParam = riga.Substring(iPosUguale + 1).Trim();
+							}
 						}
 					}
+				}
+				finally
+				{
+					fileInput.Dispose();
 				}
 				
 				// The clipboard is read here so a file copied before launch is captured through
@@ -1058,6 +1064,7 @@ namespace BraraNex.Aves.ArchiviaDoc
 				{
 					MyApp.Logs.AppendError(string.Format("Errore compressione file: '{0}' => '{1}'", destFile, destinationFile), ex);
 					ShowErrorMessage("Errore compressione file:" + Environment.NewLine + destFile + Environment.NewLine + "in" + Environment.NewLine + destinationFile + Environment.NewLine + Environment.NewLine + ex.Message);
+					return false;
 				}
 				
 				//** Finito
@@ -1182,9 +1189,9 @@ namespace BraraNex.Aves.ArchiviaDoc
 					FileXLS = (string) (Conversions.ChangeType(RuntimeHelpers.GetObjectValue(openArgs[0]), typeof(string)));
 				}
 				string s = this.TrovaNome(FileXLS);
-				// This assumes a 4-character extension including the dot. For example, "DATI.XLS"
-				// becomes "DATI.TXT".
-				s = Strings.Mid(s, 1, Strings.Len(s) - 4) + ".TXT";
+				// The extension, of any length, is replaced. For example, "DATI.XLS" and "DATI.XLSX"
+				// become "DATI.TXT".
+				s = Path.GetFileNameWithoutExtension(s) + ".TXT";
 				object[] saveAsArgs = new object[2];
 				saveAsArgs[0] = PathsUtils.CombineWinPath(MyApp.AvesTempDirPath, s);
 				// This is a format code passed unchanged to Excel's SaveAs.
@@ -1202,9 +1209,9 @@ namespace BraraNex.Aves.ArchiviaDoc
 				{
 					object[] closeArgs = new object[1];
 					closeArgs[0] = false;
-					// The workbook is closed without saving. The Excel instance itself is only
-					// released, not quit.
+					// The workbook is closed without saving, then the Excel instance is quit.
 					NewLateBinding.LateCall(NewLateBinding.LateGet(XL, null, "ActiveWorkbook", new object[0], null, null, null), null, "Close", closeArgs, null, null, null, true);
+					NewLateBinding.LateCall(XL, null, "Quit", new object[0], null, null, null, true);
 				}
 				XL = null;
 			}

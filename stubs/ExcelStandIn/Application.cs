@@ -25,6 +25,11 @@ namespace ExcelStandIn
         {
             get { return workbooks.Active; }
         }
+
+        /// <summary>Excel ends its server process here; the stand-in runs in the caller's process, so nothing is left to end.</summary>
+        public void Quit()
+        {
+        }
     }
 
     public class Workbooks

@@ -30,6 +30,24 @@ namespace ArchiviaDoc.Tests
         }
 
         [Fact]
+        public void Job1_KeepsTheCopiedFileWhenTheZipCannotBeWritten()
+        {
+            using (ProgramRun run = new ProgramRun())
+            {
+                string doc = run.Write("doc.pdf", "contenuto del documento");
+                run.Write("REQ.AVE", "@PERC=" + run.Dir + "\n@NOME=PROVA\n");
+                Directory.CreateDirectory(Path.Combine(run.Dir, "PROVA.zip"));
+
+                string output = run.Run(true, "REQ.AVE", "drop:" + doc);
+
+                Assert.Contains("MESSAGE<<Errore compressione file:", output);
+                Assert.DoesNotContain("Documento archiviato", output);
+                Assert.DoesNotContain("@AVES=ARCHIVIA", output);
+                Assert.True(File.Exists(Path.Combine(run.TempDir, "doc.pdf")));
+            }
+        }
+
+        [Fact]
         public void Job2_ArchivesCopiedTextButNotAProtocolMessage()
         {
             using (ProgramRun run = new ProgramRun())

@@ -366,9 +366,9 @@ namespace BraraNex.Aves.ArchiviaDoc
                         if (!flagEnabled)
                             lineaDaLeggere = MessageBox.Show(lineaDaLeggere, m_titoloFinestre, MessageBoxButtons.OK, MessageBoxIcon.Information).ToString();
 
-                        ClipboardError.Clear();
+                        Clipboard.Clear();
                         if (flagLocale)
-                            ClipboardError.SetText("@AVES=ARCHIVIA");
+                            Clipboard.SetText("@AVES=ARCHIVIA");
 
                         if (flagImporta) // file excel
                             importaXLS(destFile);

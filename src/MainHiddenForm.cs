@@ -460,7 +460,7 @@ namespace BraraNex.Aves.ArchiviaDoc
 					{
 						tipoOP = string.Empty;
 						
-						ClipboardError.Clear();
+						Clipboard.Clear();
 						
 						ShowWarningMessage("Copia il file che vuoi archiviare");
 						copyFileAlreadyRequested = true;
@@ -663,7 +663,7 @@ namespace BraraNex.Aves.ArchiviaDoc
 				MyApp.Logs.AppendDebug("Archiviazione in T.S. => Scrittura dei dati in clipboard...");
 				
 				//** Scrivo i dati nella clipboard
-				ClipboardError.SetDataObject(terminalDataCheckData.DataToSend, false, 14, 149);
+				Clipboard.SetDataObject(terminalDataCheckData.DataToSend, false, 14, 149);
 				
 				
 				MyApp.ProgressDialog.CloseDialogButtonVisible = true;
@@ -743,7 +743,7 @@ namespace BraraNex.Aves.ArchiviaDoc
 							else if (Operators.CompareString(riga, "@AUTO=", false) == 0)
 							{
 								destFile = currRow.Substring(6);
-								ClipboardError.Clear();
+								Clipboard.Clear();
 								flagAuto = true;
 							}
 							else if (Operators.CompareString(riga, "@TESTO", false) == 0)
@@ -913,7 +913,7 @@ namespace BraraNex.Aves.ArchiviaDoc
 									// instead of archiving it.
 									if (currRow.StartsWith("@AVES="))
 									{
-										ClipboardError.Clear();
+										Clipboard.Clear();
 									}
 									else
 									{
@@ -1093,12 +1093,12 @@ namespace BraraNex.Aves.ArchiviaDoc
 					this.ShowMessage(strResult);
 				}
 				
-				ClipboardError.Clear();
+				Clipboard.Clear();
 				// This reply tells the waiting terminal side, through its timer, that archiving
 				// finished. That side then deletes its input file.
 				if (this.execLocally)
 				{
-					ClipboardError.SetText("@AVES=ARCHIVIA");
+					Clipboard.SetText("@AVES=ARCHIVIA");
 				}
 				
 				if (flagImporta)

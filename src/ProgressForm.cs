@@ -33,7 +33,7 @@ namespace BraraNex.Aves.ArchiviaDoc
 
         private void ProgressForm_Load(object sender, EventArgs e)
         {
-            ClipboardError.SetText(File.ReadAllText(NomeFile).TrimEnd());
+            Clipboard.SetText(File.ReadAllText(NomeFile).TrimEnd());
             startTime = DateTime.Now;
             waitTimer.Start();
         }

@@ -294,14 +294,14 @@ namespace BraraNex.Aves.ArchiviaDoc
 						this.destFile = PathsUtils.CombineWinPath(MyApp.AvesTempDirPath, Path.GetFileName(this.originalFileName));
 					}
 					
-					FileInfo destFile = new FileInfo(this.destFile);
-					if (destFile.Exists)
+					FileInfo destFileInfo = new FileInfo(this.destFile);
+					if (destFileInfo.Exists)
 					{
 						// If the stale copy cannot be deleted, a new indexed name is chosen in the
 						// same folder, so a copy for @COPI still lands beside the requested path.
-						if (!FilesUtils.TryToDelete(destFile.FullName, true))
+						if (!FilesUtils.TryToDelete(destFileInfo.FullName, true))
 						{
-							this.destFile = FilesUtils.GetNotExistentFileName(destFile.DirectoryName, Path.GetFileName(this.destFile), "", destFile.Extension, FilesUtils.NotExistentFileNameIdentifiers.ByIndex);
+							this.destFile = FilesUtils.GetNotExistentFileName(destFileInfo.DirectoryName, Path.GetFileName(this.destFile), "", destFileInfo.Extension, FilesUtils.NotExistentFileNameIdentifiers.ByIndex);
 						}
 					}
 					
@@ -335,10 +335,10 @@ namespace BraraNex.Aves.ArchiviaDoc
 		
 		public bool Start()
 		{
-			bool excecuteTerminalRequestIfNoIputRequestAvailable = false;
+			bool mustWaitForReturnedData = false;
 			
 			string tipoOP = string.Empty;
-			string operationType = string.Empty;
+			string destPath = string.Empty;
 			bool returnValue;
 			
 			try
@@ -368,7 +368,7 @@ namespace BraraNex.Aves.ArchiviaDoc
 					
 					if (!this.m_soloCopia.IsEmpty())
 					{
-						excecuteTerminalRequestIfNoIputRequestAvailable = true;
+						mustWaitForReturnedData = true;
 					}
 				}
 				
@@ -511,14 +511,14 @@ namespace BraraNex.Aves.ArchiviaDoc
 				{
 					this.execLocally = true;
 					
-					returnValue = this.EseguiArchiviazioneLocale(operationType);
-					excecuteTerminalRequestIfNoIputRequestAvailable = false;
+					returnValue = this.EseguiArchiviazioneLocale(destPath);
+					mustWaitForReturnedData = false;
 				}
 				
 				// The wait runs only when the request went to the terminal, because the local
 				// branch resets the flag. Start then returns false so Form_Load exits the
 				// application once the reply has been handled.
-				if (excecuteTerminalRequestIfNoIputRequestAvailable && returnValue)
+				if (mustWaitForReturnedData && returnValue)
 				{
 					this.WaitForReturnedData();
 					
@@ -593,7 +593,7 @@ namespace BraraNex.Aves.ArchiviaDoc
 		{
 			StringBuilder sbDataToAvesTerminal = new StringBuilder();
 			
-			int userSelectedActionNumber = 0;
+			int rowNumber = 0;
 
 			try
 			{
@@ -620,10 +620,10 @@ namespace BraraNex.Aves.ArchiviaDoc
 					{
 						currRow = sourceFile.ReadLine();
 						
-						userSelectedActionNumber = userSelectedActionNumber + 1;
+						rowNumber = rowNumber + 1;
 						
 						//** Se siamo nella seconda riga allora forzo delle informazioni qui
-						if (userSelectedActionNumber == 2)
+						if (rowNumber == 2)
 						{
 							//** Scrivo la versione
 							sbDataToAvesTerminal.AppendLine("@AVES=ARCHIV");
@@ -941,7 +941,7 @@ namespace BraraNex.Aves.ArchiviaDoc
 								
 								if (Clipboard.ContainsImage())
 								{
-									Image coastImg = Clipboard.GetImage();
+									Image clipboardImage = Clipboard.GetImage();
 									
 									this.destFile = PathsUtils.CombineWinPath(MyApp.AvesTempDirPath, string.Format("{0}.BMP", nomeFile));
 									
@@ -951,7 +951,7 @@ namespace BraraNex.Aves.ArchiviaDoc
 										File.Delete(destFile);
 									}
 									
-									coastImg.Save(destFile);
+									clipboardImage.Save(destFile);
 									imagesFound = 1;
 									break;
 								}
@@ -1160,14 +1160,14 @@ namespace BraraNex.Aves.ArchiviaDoc
 			// scan.
 			for (int i = Strings.Len(Nome);i >= 1;i--)
 			{
-				string t0 = Strings.Mid(Nome, i, 1);
-				if (Operators.CompareString(t0, "/", false) == 0 | Operators.CompareString(t0, @"\", false) == 0)
+				string carattere = Strings.Mid(Nome, i, 1);
+				if (Operators.CompareString(carattere, "/", false) == 0 | Operators.CompareString(carattere, @"\", false) == 0)
 				{
 					i = 0;
 				}
 				else
 				{
-					RetVal = t0 + RetVal;
+					RetVal = carattere + RetVal;
 				}
 			}
 			return RetVal;
@@ -1188,12 +1188,12 @@ namespace BraraNex.Aves.ArchiviaDoc
 				{
 					FileXLS = (string) (Conversions.ChangeType(RuntimeHelpers.GetObjectValue(openArgs[0]), typeof(string)));
 				}
-				string s = this.TrovaNome(FileXLS);
+				string nomeFileTxt = this.TrovaNome(FileXLS);
 				// The extension, of any length, is replaced. For example, "DATI.XLS" and "DATI.XLSX"
 				// become "DATI.TXT".
-				s = Path.GetFileNameWithoutExtension(s) + ".TXT";
+				nomeFileTxt = Path.GetFileNameWithoutExtension(nomeFileTxt) + ".TXT";
 				object[] saveAsArgs = new object[2];
-				saveAsArgs[0] = PathsUtils.CombineWinPath(MyApp.AvesTempDirPath, s);
+				saveAsArgs[0] = PathsUtils.CombineWinPath(MyApp.AvesTempDirPath, nomeFileTxt);
 				// This is a format code passed unchanged to Excel's SaveAs.
 				saveAsArgs[1] = 20;
 				NewLateBinding.LateCall(NewLateBinding.LateGet(XL, null, "ActiveWorkbook", new object[0], null, null, null), null, "SaveAs", saveAsArgs, null, null, null, true);
@@ -1227,21 +1227,21 @@ namespace BraraNex.Aves.ArchiviaDoc
 			// the same @NOME/@NOMD value always yields the same zip password.
 			for (count = 1; count <= 15; count++)
 			{
-				object tmpCharCode = 5;
+				object charOffset = 5;
 				switch (count)
 				{
 					case 3:
 					case 4:
 					case 8:
 					case 11:
-						tmpCharCode = -4;
+						charOffset = -4;
 						break;
 					case 2:
 					case 5:
 					case 10:
 					case 12:
 					case 13:
-						tmpCharCode = 15;
+						charOffset = 15;
 						break;
 					case 1:
 					case 6:
@@ -1249,7 +1249,7 @@ namespace BraraNex.Aves.ArchiviaDoc
 					case 9:
 					case 14:
 					case 15:
-						tmpCharCode = 34;
+						charOffset = 34;
 						break;
 				}
 				// Names shorter than 15 characters simply contribute fewer characters. Positions
@@ -1265,7 +1265,7 @@ namespace BraraNex.Aves.ArchiviaDoc
 					// its position. For example, 'A' (65) at position 1 becomes code 99. Blank
 					// characters are dropped, so the key can be shorter than the number of
 					// positions read.
-					retVal = retVal + Conversions.ToString(Strings.Chr(Conversions.ToInteger(Operators.AddObject(Strings.Asc(carattereCorrente.ToUpper()), tmpCharCode))));
+					retVal = retVal + Conversions.ToString(Strings.Chr(Conversions.ToInteger(Operators.AddObject(Strings.Asc(carattereCorrente.ToUpper()), charOffset))));
 				}
 			}
 			
@@ -1293,12 +1293,12 @@ namespace BraraNex.Aves.ArchiviaDoc
 					return;
 				}
 
-				DateTime daCso = DateTime.Now;
-				TimeSpan terminalTimeout = daCso.Subtract(this.terminalDataCheckData.StartTime);
+				DateTime currTime = DateTime.Now;
+				TimeSpan waitTimeSpan = currTime.Subtract(this.terminalDataCheckData.StartTime);
 
 				// The limit is 5 minutes from StartTime, which is set when the data is placed on
 				// the clipboard.
-				if (terminalTimeout.TotalMinutes > this.terminalDataCheckData.TERMINAL_DATA_CHECK_TIMEOUT)
+				if (waitTimeSpan.TotalMinutes > this.terminalDataCheckData.TERMINAL_DATA_CHECK_TIMEOUT)
 				{
 					MyApp.Logs.AppendAlert("Verifica della tramissione dei dati in terminal annullata. Timeout raggiunto");
 					this.ManageTerminalDataCheckCompletion(TerminalDataCheckResultInfo.GetAborted("Il client non risponde, operazione annullata"));
@@ -1462,7 +1462,7 @@ namespace BraraNex.Aves.ArchiviaDoc
 		
 		private bool WaitForReturnedData()
 		{
-			bool retObj = false;
+			bool timeoutReached = false;
 			
 			try
 			{
@@ -1470,7 +1470,7 @@ namespace BraraNex.Aves.ArchiviaDoc
 				
 				DateTime startTime = DateTime.Now;
 				
-				while (!retObj)
+				while (!timeoutReached)
 				{
 					Application.DoEvents();
 					
@@ -1548,7 +1548,7 @@ namespace BraraNex.Aves.ArchiviaDoc
 						
 						// The timeout is checked only after non-null data is read. Exceptions from
 						// GetClipboardData yield null and never advance it.
-						retObj = (waitTimeSpan.TotalMinutes >= TIMEOUT);
+						timeoutReached = (waitTimeSpan.TotalMinutes >= TIMEOUT);
 						
 						Thread.Sleep(1000);
 					}

@@ -45,8 +45,8 @@ namespace BraraNex.Aves.ArchiviaDoc
         [MethodImpl(MethodImplOptions.NoInlining | MethodImplOptions.NoOptimization)]
         private void Form_Load(object sender, EventArgs e)
         {
-            bool flagPIE = false;
-            bool flagEnabled = false;
+            bool flagRichiestaTerminal = false;
+            bool flagAuto = false;
             bool flagTesto = false;
             bool flagImporta = false;
             bool flagFileRicevuto = false;
@@ -54,7 +54,7 @@ namespace BraraNex.Aves.ArchiviaDoc
             bool flagImmagineRicevuta = false;
 
             // variabili 
-            string ws;
+            string percorsoFile;
             string Percorso = "";
             string strTesto = "";
 
@@ -88,7 +88,7 @@ namespace BraraNex.Aves.ArchiviaDoc
                 strParametriPassati = strParametriPassati.Trim();
                 strParametriPassati = strParametriPassati.ToUpper();
 
-                int o = Strings.InStr(strParametriPassati, ".AVE") != 0
+                int posizioneEstensione = Strings.InStr(strParametriPassati, ".AVE") != 0
                     ? strParametriPassati.IndexOf(".AVE")
                     : strParametriPassati.IndexOf(".TMP");
 
@@ -120,10 +120,10 @@ namespace BraraNex.Aves.ArchiviaDoc
 
                     flagLocale = true;
                 }
-                else if (o > 0)
+                else if (posizioneEstensione > 0)
                 {
-                    password = Strings.Mid(strParametriPassati, o + 6);
-                    nomeFile = Strings.Mid(strParametriPassati, 1, o + 4);
+                    password = Strings.Mid(strParametriPassati, posizioneEstensione + 6);
+                    nomeFile = Strings.Mid(strParametriPassati, 1, posizioneEstensione + 4);
                 }
                 else
                 {
@@ -139,12 +139,12 @@ namespace BraraNex.Aves.ArchiviaDoc
                         lineaDaLeggere = sr.ReadLine();
                         if (lineaDaLeggere != "@AVES=LOCALE" & lineaDaLeggere != "@AVES=LOCALENC")
                             continue;
-                        flagPIE = true;
+                        flagRichiestaTerminal = true;
                         break;
                     }
                 }
 
-                if (flagPIE)
+                if (flagRichiestaTerminal)
                 {
                     using (var frm = new ProgressForm()
                         {
@@ -187,7 +187,7 @@ namespace BraraNex.Aves.ArchiviaDoc
                             case "@AUTO=":
                                 destFile = lineaDaLeggere.Substring(6);
                                 Clipboard.Clear();
-                                flagEnabled = true;
+                                flagAuto = true;
                                 break;
 
                             // TESTO
@@ -245,7 +245,7 @@ namespace BraraNex.Aves.ArchiviaDoc
                     int wNvolte = flagLocale ? 60000 : 1;
 
                     // controllo caricamento dati in clipboard
-                    if (!flagEnabled)
+                    if (!flagAuto)
                     {
                         for (i = 1; i <= wNvolte; i++)
                         {
@@ -300,15 +300,15 @@ namespace BraraNex.Aves.ArchiviaDoc
                                 {
                                     // salvo l’immagine come bitmap
                                     var Immagine = Clipboard.GetImage();
-                                    ws = PathsUtils.CombineWinPath(MyApp.AvesTempDirPath, $"{nomeFile}.BMP");
+                                    percorsoFile = PathsUtils.CombineWinPath(MyApp.AvesTempDirPath, $"{nomeFile}.BMP");
 
                                     // elimino l’esistente
-                                    if (File.Exists(ws))
-                                        File.Delete(ws);
+                                    if (File.Exists(percorsoFile))
+                                        File.Delete(percorsoFile);
 
-                                    Immagine.Save(ws);
+                                    Immagine.Save(percorsoFile);
                                     flagImmagineRicevuta = true;
-                                    destFile = ws;
+                                    destFile = percorsoFile;
                                     break; // ok, ricevuta immagine in clip
                                 }
                             }
@@ -322,20 +322,20 @@ namespace BraraNex.Aves.ArchiviaDoc
                     if (destFile != "")
                     {
                         // salva copia file in @PERC+@DATA
-                        ws = Percorso + Path.GetFileNameWithoutExtension(nomeFile) + ".zip";
+                        percorsoFile = Percorso + Path.GetFileNameWithoutExtension(nomeFile) + ".zip";
 
                         // elimino esistente?
-                        if (File.Exists(ws))
+                        if (File.Exists(percorsoFile))
                         {
                             try
                             {
-                                File.Delete(ws);
+                                File.Delete(percorsoFile);
                             }
                             catch (Exception ex)
                             {
                                 // popup utente
-                                MyApp.Logs.AppendError($"Errore cancellazione file: '{ws}'", ex, true);
-                                MessageBox.Show("Errore cancellazione file:" + Environment.NewLine + ws + Environment.NewLine + Environment.NewLine + ex.Message,
+                                MyApp.Logs.AppendError($"Errore cancellazione file: '{percorsoFile}'", ex, true);
+                                MessageBox.Show("Errore cancellazione file:" + Environment.NewLine + percorsoFile + Environment.NewLine + Environment.NewLine + ex.Message,
                                     m_titoloFinestre, MessageBoxButtons.OK, MessageBoxIcon.Information);
                             }
                         }
@@ -343,13 +343,13 @@ namespace BraraNex.Aves.ArchiviaDoc
                         // Cerco il file e lo criptofrafo sulla cartella di destinazione
                         try
                         {
-                            ZipManager.ZipFile(destFile, ws, password.Trim());
+                            ZipManager.ZipFile(destFile, percorsoFile, password.Trim());
                         }
                         catch (Exception ex)
                         {
                             // popup utente
-                            MyApp.Logs.AppendError($"Errore compressione file: '{destFile}' => '{ws}'", ex, true);
-                            MessageBox.Show("Errore compressione file:" + Environment.NewLine + destFile + Environment.NewLine + "in" + Environment.NewLine + ws + Environment.NewLine + Environment.NewLine + ex.Message,
+                            MyApp.Logs.AppendError($"Errore compressione file: '{destFile}' => '{percorsoFile}'", ex, true);
+                            MessageBox.Show("Errore compressione file:" + Environment.NewLine + destFile + Environment.NewLine + "in" + Environment.NewLine + percorsoFile + Environment.NewLine + Environment.NewLine + ex.Message,
                                 m_titoloFinestre, MessageBoxButtons.OK, MessageBoxIcon.Information);
                             Close();
                             return;
@@ -363,7 +363,7 @@ namespace BraraNex.Aves.ArchiviaDoc
                         if (flagTestoRicevuto) lineaDaLeggere += "TESTO";
                         lineaDaLeggere += ("\r\nin " + Percorso);
 
-                        if (!flagEnabled)
+                        if (!flagAuto)
                             lineaDaLeggere = MessageBox.Show(lineaDaLeggere, m_titoloFinestre, MessageBoxButtons.OK, MessageBoxIcon.Information).ToString();
 
                         Clipboard.Clear();
@@ -373,7 +373,7 @@ namespace BraraNex.Aves.ArchiviaDoc
                         if (flagImporta) // file excel
                             importaXLS(destFile);
 
-                        if (!flagEnabled & File.Exists(destFile))
+                        if (!flagAuto & File.Exists(destFile))
                             File.Delete(destFile);
                     }
                 }
@@ -395,13 +395,13 @@ namespace BraraNex.Aves.ArchiviaDoc
         
         private void CopiaFile(string NameFileToRead)
         {
-            string nomeFile = "";
+            string riga = "";
             using (var sr = new StreamReader(NameFileToRead))
                 while (!sr.EndOfStream)
                 {
-                    nomeFile = sr.ReadLine();
-                    if (Strings.Mid(nomeFile, 1, 5) == "@COPI")
-                        m_soloCopia = Strings.Trim(Strings.Mid(nomeFile, 7));
+                    riga = sr.ReadLine();
+                    if (Strings.Mid(riga, 1, 5) == "@COPI")
+                        m_soloCopia = Strings.Trim(Strings.Mid(riga, 7));
                 }
 
             if (m_soloCopia == "")
@@ -409,8 +409,8 @@ namespace BraraNex.Aves.ArchiviaDoc
 
             try
             {
-                var abilitaStringa = clipManager.GetClipboard();
-                if (abilitaStringa == 1)
+                var clipboardRetCode = clipManager.GetClipboard();
+                if (clipboardRetCode == 1)
                 {
                     // controllo attività
                     Thread.Sleep(200);

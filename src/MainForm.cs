@@ -364,7 +364,7 @@ namespace BraraNex.Aves.ArchiviaDoc
                         lineaDaLeggere += ("\r\nin " + Percorso);
 
                         if (!flagAuto)
-                            lineaDaLeggere = MessageBox.Show(lineaDaLeggere, m_titoloFinestre, MessageBoxButtons.OK, MessageBoxIcon.Information).ToString();
+                            MessageBox.Show(lineaDaLeggere, m_titoloFinestre, MessageBoxButtons.OK, MessageBoxIcon.Information);
 
                         Clipboard.Clear();
                         if (flagLocale)
@@ -385,7 +385,7 @@ namespace BraraNex.Aves.ArchiviaDoc
                 MyApp.Logs.AppendError(ex, true);
                 var msgErrore = "Errore non specificato durante l'operazione di copia:" + Environment.NewLine + ex.Message;
                 if (ex.StackTrace != null) msgErrore += (Environment.NewLine + ex.StackTrace);
-                var intButtonPressed = MessageBox.Show(msgErrore, m_titoloFinestre, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(msgErrore, m_titoloFinestre, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
 
         }

@@ -126,7 +126,6 @@ namespace BraraNex.Aves.ArchiviaDoc
 			}
 		}
 
-        #pragma warning disable 0109
         public MainHiddenForm()
 		{
 			FormClosing += new FormClosingEventHandler(this.MainHiddenForm_FormClosing);
@@ -146,7 +145,6 @@ namespace BraraNex.Aves.ArchiviaDoc
 			// fires during InitializeComponent.
 			InitializeComponent();
 		}
-        #pragma warning restore 0109
 
         //Form overrides dispose to clean up the component list.
         [DebuggerNonUserCode()]
@@ -348,8 +346,7 @@ namespace BraraNex.Aves.ArchiviaDoc
 					MyApp.Logs.AppendAlert("Percorso del file di input non specificato. L'applicazione verrà terminata");
 					ShowErrorMessage("Percorso del file di input non specificato. Operazione annullata");
 					
-					returnValue = false;
-					return returnValue;
+					return false;
 				}
 
 				string fullCmdLine = ApplicationsUtils.GetFullCommandLine();
@@ -362,8 +359,7 @@ namespace BraraNex.Aves.ArchiviaDoc
 				{
 					if (!this.caricaParametroSoloCopia(cmdArgs[0], ref this.m_soloCopia))
 					{
-						returnValue = false;
-						return returnValue;
+						return false;
 					}
 					
 					if (!this.m_soloCopia.IsEmpty())
@@ -401,8 +397,7 @@ namespace BraraNex.Aves.ArchiviaDoc
 					MyApp.Logs.AppendAlert("Il file di input specificato non ha un estensione valida.");
 					ShowWarningMessage("Il file di input specificato non è valido. Operazione annullata");
 
-					returnValue = false;
-					return returnValue;
+					return false;
 				}
 				
 				// From here the position is re-measured without the +1 offset, for .AVE, then
@@ -444,7 +439,7 @@ namespace BraraNex.Aves.ArchiviaDoc
 							tipoOP = fileInput.ReadLine();
 							// An @TESTO or @AUTO request carries its own data, so the user is not
 							// asked to copy a file.
-							if (Operators.CompareString(tipoOP.ToUpper(), "@TESTO", false) == 0 | tipoOP.StartsWith("@AUTO"))
+							if (tipoOP.ToUpper() == "@TESTO" | tipoOP.StartsWith("@AUTO"))
 							{
 								execLocally = true;
 								break;
@@ -493,8 +488,7 @@ namespace BraraNex.Aves.ArchiviaDoc
 					ShowWarningMessage(string.Format("Il percorso del file specificato in input ({0}) non è valido o non esiste.{1}{1}L'applicazione verrà terminata", 
 					                                 nomeFile, "\r\n"), true);
 					
-					returnValue = false;
-					return returnValue;
+					return false;
 				}
 
 				bool executeTerminalRequest = this.checkIfRequestIsForTerminal(nomeFile);
@@ -587,7 +581,6 @@ namespace BraraNex.Aves.ArchiviaDoc
 			}
 		}
 		
-		#pragma warning disable 0162
 		[MethodImpl(MethodImplOptions.NoOptimization|MethodImplOptions.NoInlining)]
 		private bool EseguiArchiviazioneInTerminal(AppInputParameters inputParams)
 		{
@@ -709,7 +702,7 @@ namespace BraraNex.Aves.ArchiviaDoc
 			{
 				MyApp.Logs.AppendDebug("Archiviazione in locale => Initializzazione...");
 				
-				if (Operators.CompareString(nomeFile, "", false) != 0)
+				if (nomeFile != "")
 				{
 					MyApp.Logs.AppendDebug("Archiviazione in locale => Lettura dei file di input in corso...");
 					
@@ -721,7 +714,7 @@ namespace BraraNex.Aves.ArchiviaDoc
 						{
 							currRow = fileInput.ReadLine();
 							string riga = currRow.Length >= 6 ? currRow.Substring(0, 6) : currRow;
-							if (Operators.CompareString(riga, "@PERC=", false) == 0)
+							if (riga == "@PERC=")
 							{
 								destPath = currRow.Substring(6);
 								if (!destPath.EndsWith("\\"))
@@ -734,23 +727,22 @@ namespace BraraNex.Aves.ArchiviaDoc
 									Directory.CreateDirectory(destPath);
 								}
 							}
-							else if (Operators.CompareString(riga, "@NOMD=", false) == 0 ||
-							         Operators.CompareString(riga, "@NOME=", false) == 0)
+							else if (riga == "@NOMD=" || riga == "@NOME=")
 							{
 								nomeFile = currRow.Substring(6);
 								password = this.passwordKEY(nomeFile);
 							}
-							else if (Operators.CompareString(riga, "@AUTO=", false) == 0)
+							else if (riga == "@AUTO=")
 							{
 								destFile = currRow.Substring(6);
 								Clipboard.Clear();
 								flagAuto = true;
 							}
-							else if (Operators.CompareString(riga, "@TESTO", false) == 0)
+							else if (riga == "@TESTO")
 							{
 								flagTesto = true;
 							}
-							else if (Operators.CompareString(riga, "@DATA=", false) == 0)
+							else if (riga == "@DATA=")
 							{
 								// @DATA= adds a subfolder beneath the current @PERC= path. It only
 								// nests correctly when @PERC= comes first in the file.
@@ -775,12 +767,12 @@ namespace BraraNex.Aves.ArchiviaDoc
 									}
 								}
 							}
-							else if (Operators.CompareString(riga, "@COPI=", false) == 0)
+							else if (riga == "@COPI=")
 							{
 								flagCopyFile = true;
 								returnCopiedFilesDest = currRow.Substring(6, currRow.Length - 6);
 							}
-							else if (Operators.CompareString(riga, "@IMPOR", false) == 0)
+							else if (riga == "@IMPOR")
 							{
 								flagImporta = true;
 							}
@@ -814,7 +806,7 @@ namespace BraraNex.Aves.ArchiviaDoc
 					
 					if (!flagCopyFile)
 					{
-						if (Operators.CompareString(destPath, "", false) == 0 || Operators.CompareString(nomeFile, "", false) == 0)
+						if (destPath == "" || nomeFile == "")
 						{
 							// Without @COPI, a missing destination folder or name ends the process
 							// at once, without the usual result handling.
@@ -992,7 +984,6 @@ namespace BraraNex.Aves.ArchiviaDoc
 				MyApp.Logs.AppendDebug("Archiviazione in locale => Terminata");
 			}
 		}
-		#pragma warning restore 0162
 		
 		private bool executeFilesContentCopyArchiviation(string returnCopiedFilesDest, bool requestMustReturnBack)
 		{
@@ -1027,7 +1018,7 @@ namespace BraraNex.Aves.ArchiviaDoc
 			
 			MyApp.ProgressDialog.CloseDialogButtonVisible = false;
 			
-			if (Operators.CompareString(destFile, "", false) != 0)
+			if (destFile != "")
 			{
 				//** Crea l'Archivio
 				string destinationFile = PathsUtils.CombineWinPath(destPath, nomeFile + ".zip");
@@ -1161,7 +1152,7 @@ namespace BraraNex.Aves.ArchiviaDoc
 			for (int i = Strings.Len(Nome);i >= 1;i--)
 			{
 				string carattere = Strings.Mid(Nome, i, 1);
-				if (Operators.CompareString(carattere, "/", false) == 0 | Operators.CompareString(carattere, @"\", false) == 0)
+				if (carattere == "/" | carattere == @"\")
 				{
 					i = 0;
 				}
@@ -1178,7 +1169,7 @@ namespace BraraNex.Aves.ArchiviaDoc
 			object XL = null;
 			try
 			{
-				XL = RuntimeHelpers.GetObjectValue(Interaction.CreateObject("Excel.Application", ""));
+				XL = Interaction.CreateObject("Excel.Application", "");
 				object[] openArgs = new object[1];
 				openArgs[0] = FileXLS;
 				bool[] copyBack = new bool[1];
@@ -1186,7 +1177,7 @@ namespace BraraNex.Aves.ArchiviaDoc
 				NewLateBinding.LateCall(NewLateBinding.LateGet(XL, null, "Workbooks", new object[0], null, null, null), null, "Open", openArgs, null, null, copyBack, true);
 				if (copyBack[0])
 				{
-					FileXLS = (string) (Conversions.ChangeType(RuntimeHelpers.GetObjectValue(openArgs[0]), typeof(string)));
+					FileXLS = Conversions.ToString(openArgs[0]);
 				}
 				string nomeFileTxt = this.TrovaNome(FileXLS);
 				// The extension, of any length, is replaced. For example, "DATI.XLS" and "DATI.XLSX"
@@ -1227,7 +1218,7 @@ namespace BraraNex.Aves.ArchiviaDoc
 			// the same @NOME/@NOMD value always yields the same zip password.
 			for (count = 1; count <= 15; count++)
 			{
-				object charOffset = 5;
+				int charOffset = 5;
 				switch (count)
 				{
 					case 3:
@@ -1254,18 +1245,18 @@ namespace BraraNex.Aves.ArchiviaDoc
 				}
 				// Names shorter than 15 characters simply contribute fewer characters. Positions
 				// past the end are skipped, not padded.
-				if (Operators.ConditionalCompareObjectGreater(count, file.Length, false))
+				if (count > file.Length)
 				{
 					continue;
 				}
-				string carattereCorrente = file.Substring(Conversions.ToInteger(Operators.SubtractObject(count, 1)), 1);
+				string carattereCorrente = file.Substring(count - 1, 1);
 				if (!carattereCorrente.Trim().IsEmpty())
 				{
 					// Each kept character is uppercased and its code is shifted by the offset for
 					// its position. For example, 'A' (65) at position 1 becomes code 99. Blank
 					// characters are dropped, so the key can be shorter than the number of
 					// positions read.
-					retVal = retVal + Conversions.ToString(Strings.Chr(Conversions.ToInteger(Operators.AddObject(Strings.Asc(carattereCorrente.ToUpper()), charOffset))));
+					retVal = retVal + Conversions.ToString(Strings.Chr(Strings.Asc(carattereCorrente.ToUpper()) + charOffset));
 				}
 			}
 			
@@ -1311,11 +1302,11 @@ namespace BraraNex.Aves.ArchiviaDoc
 				if (clipboardData.StartsWith("@AVES=", StringComparison.CurrentCultureIgnoreCase))
 				{
 					string command = clipboardData.Substring(0, 14);
-					if (Operators.CompareString(command, "@AVES=ARCHIVIA", false) == 0)
+					if (command == "@AVES=ARCHIVIA")
 					{
 						// Dir returns an empty string when the file is absent, so Kill is called
 						// only for an existing input file.
-						if (Operators.CompareString(FileSystem.Dir(nomeFile, FileAttribute.Normal), "", false) != 0)
+						if (FileSystem.Dir(nomeFile, FileAttribute.Normal) != "")
 						{
 							FileSystem.Kill(nomeFile);
 						}
@@ -1323,7 +1314,7 @@ namespace BraraNex.Aves.ArchiviaDoc
 						this.ManageTerminalDataCheckCompletion(TerminalDataCheckResultInfo.GetCompleted());
 						return;
 					}
-					else if (Operators.CompareString(command, "@AVES=ANNULLAT", false) == 0)
+					else if (command == "@AVES=ANNULLAT")
 					{
 						this.ManageTerminalDataCheckCompletion(TerminalDataCheckResultInfo.GetAborted("Il client ha annullato l'operazione"));
 						return;
@@ -1504,7 +1495,7 @@ namespace BraraNex.Aves.ArchiviaDoc
 								{
 									string tmpOpKey = currRow.Substring(0, 5).ToUpper();
 									
-									if (Operators.CompareString(tmpOpKey, "@IMDF", false) == 0)
+									if (tmpOpKey == "@IMDF")
 									{
 										flagOp = "COPY_DATA_ON_FILE";
 										int idx = currRow.IndexOf("=");
@@ -1514,7 +1505,7 @@ namespace BraraNex.Aves.ArchiviaDoc
 										}
 									}
 									
-									if (Operators.CompareString(flagOp, null, false) != 0)
+									if (flagOp != null)
 									{
 										int j;
 										// The payload starts two rows after @IMDF, skipping the
@@ -1529,7 +1520,7 @@ namespace BraraNex.Aves.ArchiviaDoc
 							}
 							
 							//** Eseguo la funzione
-							if (Operators.CompareString(flagOp, null, false) != 0)
+							if (flagOp != null)
 							{
 								bool execRes = this.execOperationOnReturnedData(flagOp, flagParams, sbData.ToString());
 								if (execRes)

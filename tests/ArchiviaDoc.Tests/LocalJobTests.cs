@@ -4,14 +4,14 @@ using Xunit;
 
 namespace ArchiviaDoc.Tests
 {
-    /// <summary>The jobs archived on this side: JOBS.md 1, 2, 4, 5, 6, 7 and 11.</summary>
+    /// <summary>The requests archived on this side: a copied file or text, the request's own text, a named file, an import, a copy to @COPI, and bad starts.</summary>
     public class LocalJobTests
     {
         // passwordKEY("PROVA") by hand: P+34 'r', R+15 'a', O-4 'K', V-4 'R', A+15 'P'.
         private const string PROVA_PASSWORD = "raKRP";
 
         [Fact]
-        public void Job1_ArchivesACopiedFileAndRemovesTheTempCopy()
+        public void ArchivesACopiedFileAndRemovesTheTempCopy()
         {
             using (ProgramRun run = new ProgramRun())
             {
@@ -30,7 +30,7 @@ namespace ArchiviaDoc.Tests
         }
 
         [Fact]
-        public void Job1_KeepsTheCopiedFileWhenTheZipCannotBeWritten()
+        public void KeepsTheCopiedFileWhenTheZipCannotBeWritten()
         {
             using (ProgramRun run = new ProgramRun())
             {
@@ -48,7 +48,7 @@ namespace ArchiviaDoc.Tests
         }
 
         [Fact]
-        public void Job2_ArchivesCopiedTextButNotAProtocolMessage()
+        public void ArchivesCopiedTextButNotAProtocolMessage()
         {
             using (ProgramRun run = new ProgramRun())
             {
@@ -63,7 +63,7 @@ namespace ArchiviaDoc.Tests
         }
 
         [Fact]
-        public void Job4_ArchivesTheRequestsOwnTextFromATxtRequest()
+        public void ArchivesTheRequestsOwnTextFromATxtRequest()
         {
             using (ProgramRun run = new ProgramRun())
             {
@@ -78,7 +78,7 @@ namespace ArchiviaDoc.Tests
         }
 
         [Fact]
-        public void Job5_ArchivesANamedFileAtOnceUnderPercAndData()
+        public void ArchivesANamedFileAtOnceUnderPercAndData()
         {
             using (ProgramRun run = new ProgramRun())
             {
@@ -94,7 +94,7 @@ namespace ArchiviaDoc.Tests
         }
 
         [Fact]
-        public void Job6_ImportsTheArchivedSpreadsheetThroughExcel()
+        public void ImportsTheArchivedSpreadsheetThroughExcel()
         {
             using (ProgramRun run = new ProgramRun())
             {
@@ -109,7 +109,7 @@ namespace ArchiviaDoc.Tests
         }
 
         [Fact]
-        public void Job7_CopiesACopiedFileToThePathOfCopi()
+        public void CopiesACopiedFileToThePathOfCopi()
         {
             using (ProgramRun run = new ProgramRun())
             {
@@ -128,7 +128,7 @@ namespace ArchiviaDoc.Tests
         [InlineData("", "ALERT] Percorso del file di input non specificato")]
         [InlineData("REQ.DOC", "ALERT] Il file di input specificato non ha un estensione valida.")]
         [InlineData("MANCA.AVE PAROLA", "ALERT] Il percorso del file specificato in input (MANCA.AVE) non è valido o non esiste.")]
-        public void Job11_RefusesABadStart(string args, string logLine)
+        public void RefusesABadStart(string args, string logLine)
         {
             using (ProgramRun run = new ProgramRun())
             {
@@ -142,7 +142,7 @@ namespace ArchiviaDoc.Tests
         }
 
         [Fact]
-        public void Job11_AnEmptyWaitCancelledFromTheProgressDialogLeavesNoZip()
+        public void AnEmptyWaitCancelledFromTheProgressDialogLeavesNoZip()
         {
             using (ProgramRun run = new ProgramRun())
             {

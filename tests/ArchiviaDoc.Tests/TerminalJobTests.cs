@@ -6,11 +6,11 @@ using Xunit;
 
 namespace ArchiviaDoc.Tests
 {
-    /// <summary>The jobs that cross to the terminal side through the clipboard: JOBS.md 8, 9 and 10.</summary>
+    /// <summary>The requests that cross to the terminal side through the clipboard: sent, served on the client, and a file copied back.</summary>
     public class TerminalJobTests
     {
         [Fact]
-        public void Job8_SendsTheRequestAndEndsOnArchivia()
+        public void SendsTheRequestAndEndsOnArchivia()
         {
             using (ProgramRun run = new ProgramRun())
             {
@@ -27,7 +27,7 @@ namespace ArchiviaDoc.Tests
         [Theory]
         [InlineData("text:@AVES=ANNULLAT", "MESSAGE<<Archiviazione anullata a causa dei seguenti problemi:\n\n- Il client ha annullato l'operazione")]
         [InlineData("close", "MESSAGE<<Operazione annullata dall'utente")]
-        public void Job8_EndsWithoutArchiviaWhenCancelled(string step, string message)
+        public void EndsWithoutArchiviaWhenCancelled(string step, string message)
         {
             using (ProgramRun run = new ProgramRun())
             {
@@ -41,7 +41,7 @@ namespace ArchiviaDoc.Tests
         }
 
         [Fact]
-        public void Job9_ServesATerminalRequestAndAnswersArchivia()
+        public void ServesATerminalRequestAndAnswersArchivia()
         {
             using (ProgramRun run = new ProgramRun())
             {
@@ -55,7 +55,7 @@ namespace ArchiviaDoc.Tests
         }
 
         [Fact]
-        public void Job10_CopiesAFileThroughTheTerminalToCopiOnly()
+        public void CopiesAFileThroughTheTerminalToCopiOnly()
         {
             using (ProgramRun terminal = new ProgramRun())
             using (ProgramRun client = new ProgramRun())
@@ -80,7 +80,7 @@ namespace ArchiviaDoc.Tests
         }
 
         [Fact]
-        public void Job10_RefusesAReplyForAnotherPathThanCopi()
+        public void RefusesAReplyForAnotherPathThanCopi()
         {
             using (ProgramRun run = new ProgramRun())
             {
